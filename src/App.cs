@@ -37,6 +37,13 @@ public partial class App : Application
     protected override void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
+        // Started elevated by Actions for machine-wide steps: do them and leave, before the mutex, tray or window.
+        var helperAt = Array.IndexOf(e.Args, Actions.HelperArg);
+        if (helperAt >= 0 && helperAt + 1 < e.Args.Length)
+        {
+            Shutdown(Actions.Helper(e.Args[helperAt + 1]));
+            return;
+        }
         // The tray icon owns the app's life; closing the window must not end it.
         ShutdownMode = ShutdownMode.OnExplicitShutdown;
 
@@ -210,7 +217,7 @@ public partial class App : Application
             if (_tray is not null)
                 _tray.Text = Catalog.ScannedAt == 0
                     ? "Kickoff"
-                    : $"Kickoff  ·  {Catalog.Items.Count(i => i.State == State.Normal && !i.ReadOnly)} items start with Windows";
+                    : $"Kickoff  ·  {Catalog.Items.Count(i => i.State == ItemState.Enabled && !i.ReadOnly)} items start with Windows";
         }
         catch (Exception ex) { Log.Write($"Poll: {ex.Message}"); }
     }

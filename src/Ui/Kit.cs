@@ -82,12 +82,13 @@ public static class Kit
 
     // ------------------------------------------------------------ primitives
 
-    public static TextBlock T(string text, double size = 13, Brush? fg = null, bool bold = false, bool wrap = false) => new()
+    public static TextBlock T(string text, double size = 13, Brush? color = null, bool bold = false, bool wrap = false, bool italic = false) => new()
     {
         Text = text,
         FontSize = size,
-        Foreground = fg ?? Fg,
+        Foreground = color ?? Fg,
         FontWeight = bold ? FontWeights.SemiBold : FontWeights.Normal,
+        FontStyle = italic ? FontStyles.Italic : FontStyles.Normal,
         TextTrimming = wrap ? TextTrimming.None : TextTrimming.CharacterEllipsis,
         TextWrapping = wrap ? TextWrapping.Wrap : TextWrapping.NoWrap,
     };
@@ -102,13 +103,13 @@ public static class Kit
         Margin = new Thickness(0, 0, 0, 10),
     };
 
-    public static Border Card(UIElement child, double pad = 16) => new()
+    public static Border Card(UIElement child, double padding = 16) => new()
     {
         Background = Panel,
         BorderBrush = Line,
         BorderThickness = new Thickness(1),
         CornerRadius = new CornerRadius(10),
-        Padding = new Thickness(pad),
+        Padding = new Thickness(padding),
         Child = child,
     };
 

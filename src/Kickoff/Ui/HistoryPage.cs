@@ -42,7 +42,7 @@ public sealed class HistoryPage : PageBase
             var row = new DockPanel { Margin = new(0, 0, 0, 12) };
 
             var buttons = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Top, Margin = new(12, 0, 0, 0) };
-            if (e.Kind == "added" && e.Decision == "" && item is { State: StartupState.Enabled, ReadOnly: false })
+            if (e.Kind == "added" && e.Decision == "" && item is { State: ItemState.Enabled, ReadOnly: false })
             {
                 var allow = Ghost("Allow");
                 var disable = Ghost("Disable");

@@ -96,7 +96,7 @@ public sealed class LicencePage : PageBase
                 "Everything is unlocked during the trial. After it ends Kickoff needs a licence to keep working: without one " +
                 "it stops listing, changing, measuring and watching start-up. Changes already made can still be undone, and " +
                 "items you delayed are still started.",
-            LicenceState.Expired =>
+            LicenceState.TrialExpired =>
                 "The trial has ended, so Kickoff has stopped: it no longer lists, changes, measures or watches start-up. " +
                 "Changes already made can still be undone on the Changes page, and items you delayed are still started. " +
                 "Enter a licence key to carry on; nothing has been deleted.",

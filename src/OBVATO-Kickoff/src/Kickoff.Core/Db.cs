@@ -12,6 +12,13 @@ public class ImpactAvg
     public double WriteBytes;
     public double StartMs;
     public int Startups;
+
+    // The boundaries the Impact page states: High past 1 s or 3 MB, Low under 300 ms and 300 KB.
+    public string Level => CpuMs > 1000 || ReadBytes + WriteBytes > 3 * 1048576 ? "High"
+        : CpuMs < 300 && ReadBytes + WriteBytes < 300 * 1024 ? "Low"
+        : "Medium";
+
+    public string Numbers => $"{Fmt.Cpu(CpuMs)} CPU  ·  {Fmt.Size(ReadBytes + WriteBytes)} I/O";
 }
 
 public class StartupRow
