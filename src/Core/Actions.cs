@@ -173,8 +173,9 @@ public static class Actions
         foreach (var op in order)
         {
             try { Ops.Apply(op, reverse, db); }
-            // Windows refuses this user some tasks that an administrator may change.
-            catch (UnauthorizedAccessException) when (op.Kind is "task" or "taskdel" && !Native.IsAdmin)
+            // Windows refuses this user some tasks that an administrator may change (E_ACCESSDENIED,
+            // however the late-bound COM call reports it).
+            catch (Exception ex) when (op.Kind is "task" or "taskdel" && ex.HResult == unchecked((int)0x80070005) && !Native.IsAdmin)
             {
                 if (Elevate(ops, [op], reverse) is { } failed) return failed;
             }
