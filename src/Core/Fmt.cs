@@ -16,8 +16,7 @@ namespace Kickoff.Core
         {
             seconds = Math.Max(0, seconds);
             if (seconds < 60) return $"{seconds} s";
-            if (seconds < 3600) return seconds % 60 == 0 ? $"{seconds / 60} min" : $"{seconds / 60} min {seconds % 60} s";
-            return seconds / 60 % 60 == 0 ? $"{seconds / 3600} h" : $"{seconds / 3600} h {seconds / 60 % 60} min";
+            return seconds % 60 == 0 ? $"{seconds / 60} min" : $"{seconds / 60} min {seconds % 60} s";
         }
 
         public static string Cpu(double ms) => ms < 1000 ? $"{ms:0} ms" : $"{ms / 1000:0.0} s";
