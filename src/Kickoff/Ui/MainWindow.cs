@@ -100,6 +100,8 @@ public sealed class MainWindow : Window
         // The pages' "See licence options" buttons come through here.
         Kit.Navigate = Go;
         Go("Startup");
+        // Pages repaint only while visible, so coming into view (tray open, reopen after close) is a visit too.
+        IsVisibleChanged += (_, _) => { if (IsVisible && _open is not null) _pages[_open].Shown(); };
     }
 
     public bool CanGo(string key) => _pages.ContainsKey(key);
