@@ -223,11 +223,12 @@ public sealed class Scanner(Db db)
     {
         dynamic sched = Kickoff.Core.TaskScheduler.Connect();
         object root = sched.GetFolder("\\");
-        TaskFolder(root, items, Environment.UserName);
+        using var identity = WindowsIdentity.GetCurrent();
+        TaskFolder(root, items, Environment.UserName, identity.User?.Value);
     }
 
     // Only tasks triggered at system start-up or at sign-in are listed; subfolders are walked in turn.
-    static void TaskFolder(dynamic folder, List<StartupItem> items, string me)
+    static void TaskFolder(dynamic folder, List<StartupItem> items, string me, string? sid)
     {
         foreach (dynamic task in (IEnumerable)folder.GetTasks(1))
         {
@@ -259,7 +260,7 @@ public sealed class Scanner(Db db)
                 bool highest = (int)definition.Principal.RunLevel == 1;
                 bool mine = runAs.EndsWith("\\" + me, StringComparison.OrdinalIgnoreCase)
                     || runAs.Equals(me, StringComparison.OrdinalIgnoreCase)
-                    || runAs.Equals(WindowsIdentity.GetCurrent().User?.Value, StringComparison.OrdinalIgnoreCase);
+                    || runAs.Equals(sid, StringComparison.OrdinalIgnoreCase);
                 bool windows = path.StartsWith(@"\Microsoft\Windows\", StringComparison.OrdinalIgnoreCase);
                 string taskName = (string)task.Name;
                 bool enabled = (bool)task.Enabled;
@@ -287,7 +288,7 @@ public sealed class Scanner(Db db)
             catch (Exception ex) { Log.Write("Task skipped: " + ex.Message); }
         }
         foreach (object sub in (IEnumerable)folder.GetFolders(0))
-            TaskFolder(sub, items, me);
+            TaskFolder(sub, items, me, sid);
     }
 
     void Services(List<StartupItem> items)
