@@ -42,6 +42,7 @@ public sealed class ItemsPage : PageBase
     private bool _dirty = true;
     private bool _filling;
     private string? _open;         // the entry whose detail is shown
+    private string? _alone;        // the one entry a reveal narrowed the list to, until the search changes
     private List<Degradation>? _slow;   // slow-start reports, read once
 
     public ItemsPage()
@@ -59,7 +60,7 @@ public sealed class ItemsPage : PageBase
         var box = new Grid { Width = 260 };
         box.Children.Add(_search);
         box.Children.Add(hint);
-        _search.TextChanged += (_, _) => { hint.Visibility = _search.Text == "" ? Visibility.Visible : Visibility.Collapsed; Rebuild(); };
+        _search.TextChanged += (_, _) => { hint.Visibility = _search.Text == "" ? Visibility.Visible : Visibility.Collapsed; _alone = null; Rebuild(); };
 
         // Top line: the actions docked to the right, the search box on the left.
         var top = new DockPanel();
@@ -132,6 +133,7 @@ public sealed class ItemsPage : PageBase
         _filling = false;
         var one = Catalog.Items.FirstOrDefault(i => i.Id == itemId);
         _search.Text = alone && one != null ? one.Name : "";
+        _alone = alone ? one?.Id : null;
         if (one is { ReadOnly: true }) _windows.IsChecked = true;
         Rebuild();
     }
@@ -174,6 +176,7 @@ public sealed class ItemsPage : PageBase
             })
             .Where(it => impactIndex <= 0 || (Cost(it)?.Level ?? Impacts[4]) == Impacts[impactIndex])
             .Where(it => publisher == AnyPublisher || PublisherOf(it) == publisher)
+            .Where(it => _alone == null || it.Id == _alone)
             .Where(it => query == "" || $"{it.Name}\n{it.Publisher}\n{it.Command}\n{it.Target}\n{it.Description}".Contains(query, StringComparison.OrdinalIgnoreCase))
             // Things to act on come first; among those, the heaviest measured impact first.
             .OrderBy(it => it.ReadOnly).ThenByDescending(it => it.Broken).ThenBy(it => it.State == ItemState.Disabled)
