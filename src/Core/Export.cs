@@ -20,8 +20,8 @@ public static class Export
             string[] row =
             {
                 it.Name, it.Publisher, it.SourceLabel,
-                it.Broken ? "Broken" : it.State.ToString(),
-                it.State == ItemState.Delayed && it.Source != "service" ? it.DelaySeconds.ToString() : "",
+                it.StateLabel,
+                it.State == ItemState.Delayed && it.Source != Src.Service ? it.DelaySeconds.ToString() : "",
                 imp?.Level ?? "Not measured yet",
                 imp?.CpuMs.ToString("0", CultureInfo.InvariantCulture) ?? "",
                 imp?.ReadBytes.ToString("0", CultureInfo.InvariantCulture) ?? "",

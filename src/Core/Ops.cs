@@ -38,7 +38,7 @@ public static class Ops
             using RegistryKey k = HiveOf(hive).OpenSubKey(key, true);
             k?.DeleteValue(name, false);
             // we created this key; remove what is left of it
-            if (k is not null && key.EndsWith("\\KickoffDisabled") && k.ValueCount == 0 && k.SubKeyCount == 0)
+            if (k is not null && key.EndsWith("\\" + Scanner.ParkedKey) && k.ValueCount == 0 && k.SubKeyCount == 0)
             {
                 k.Dispose();
                 HiveOf(hive).DeleteSubKey(key, false);
@@ -136,8 +136,8 @@ public static class Ops
     {
         "reg"
             => (MachineKeys.Any(k => op.Key.Equals(k, StringComparison.OrdinalIgnoreCase)
-                                  || op.Key.Equals(k + @"\KickoffDisabled", StringComparison.OrdinalIgnoreCase))
-                || new[] { "Run", "Run32", "StartupFolder" }.Any(a => op.Key.Equals(@"Software\Microsoft\Windows\CurrentVersion\Explorer\StartupApproved\" + a, StringComparison.OrdinalIgnoreCase)))
+                                  || op.Key.Equals(k + @"\" + Scanner.ParkedKey, StringComparison.OrdinalIgnoreCase))
+                || new[] { "Run", "Run32", "StartupFolder" }.Any(a => op.Key.Equals(Scanner.ApprovedRoot + @"\" + a, StringComparison.OrdinalIgnoreCase)))
                && op.Hive == "HKLM"
                     ? null
                     : "that registry key is not a start-up location",

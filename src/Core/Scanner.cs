@@ -38,7 +38,7 @@ public sealed class Scanner(Db db)
                 Log.Write($"Scan of {source}: {ex.Message}");
             }
         }
-        Source("run", () =>
+        Source(Src.Run, () =>
         {
             // this user and all users, 64-bit and 32-bit views
             foreach (var (hive, hiveName, label) in new (RegistryKey key, string hiveName, string label)[]
@@ -48,23 +48,23 @@ public sealed class Scanner(Db db)
                 })
             foreach (var (path, suffix, approved) in new[] { (CurrentVersion, "", "Run"), (CurrentVersion32, ", 32-bit", "Run32") })
             {
-                RegistryRun(items, hive, hiveName, $@"{path}\Run", "run", $"Registry: Run ({label}{suffix})", approved);
-                RegistryRun(items, hive, hiveName, $@"{path}\RunOnce", "runonce", $"Registry: RunOnce ({label}{suffix})", "");
+                RegistryRun(items, hive, hiveName, $@"{path}\Run", Src.Run, $"Registry: Run ({label}{suffix})", approved);
+                RegistryRun(items, hive, hiveName, $@"{path}\RunOnce", Src.RunOnce, $"Registry: RunOnce ({label}{suffix})", "");
             }
         });
-        Source("folder", () =>
+        Source(Src.Folder, () =>
         {
             Folder(items, Environment.GetFolderPath(Environment.SpecialFolder.Startup), "user", "HKCU", "Startup folder (this user)");
             Folder(items, Environment.GetFolderPath(Environment.SpecialFolder.CommonStartup), "common", "HKLM", "Startup folder (all users)");
         });
-        Source("task", () => Tasks(items));
-        Source("service", () => Services(items));
-        Source("store", () => StoreApps(items));
-        if (Failed.Contains("run")) Failed.Add("runonce"); // the same two registry values
+        Source(Src.Task, () => Tasks(items));
+        Source(Src.Service, () => Services(items));
+        Source(Src.Store, () => StoreApps(items));
+        if (Failed.Contains(Src.Run)) Failed.Add(Src.RunOnce); // the same two registry values
         var ourselves = Environment.ProcessPath ?? "";
         foreach (var item in items)
         {
-            if (item.Target != null && item.Source != "store")
+            if (item.Target != null && item.Source != Src.Store)
             {
                 item.Exists = File.Exists(item.Target);
                 if (item.Exists)
@@ -81,8 +81,8 @@ public sealed class Scanner(Db db)
             }
             item.Security = SecurityWords.IsMatch($"{item.Name} {item.Publisher} {item.Description} {Path.GetFileName(item.Target ?? "")}");
             item.Self = item.Target != null && string.Equals(item.Target, ourselves, StringComparison.OrdinalIgnoreCase)
-                || item is { Source: "run", Hive: "HKCU", ValueName: "Kickoff" };
-            if (item.Source == "service")
+                || item is { Source: Src.Run, Hive: "HKCU", ValueName: "Kickoff" };
+            if (item.Source == Src.Service)
             {
                 item.ReadOnly = item.Microsoft || item.Driver;
             }
@@ -163,7 +163,7 @@ public sealed class Scanner(Db db)
                     Parked = parked,
                     NeedsAdmin = hiveName == "HKLM",
                     // RunOnce entries are deleted as they run: there is nothing to stop and nothing to delay.
-                    CanDelay = source == "run",
+                    CanDelay = source == Src.Run,
                     Target = CommandLine.Target(raw),
                 };
                 if (parked) { item.State = ItemState.Disabled; }
@@ -173,7 +173,7 @@ public sealed class Scanner(Db db)
             }
         }
         From(key, false);
-        if (source == "runonce")
+        if (source == Src.RunOnce)
         {
             using var shelf = key.OpenSubKey(ParkedKey);
             if (shelf != null) From(shelf, true);
@@ -190,8 +190,8 @@ public sealed class Scanner(Db db)
             if (name.Equals("desktop.ini", StringComparison.OrdinalIgnoreCase)) continue;
             var item = new StartupItem
             {
-                Id = $"{"folder"}|{scope}|{name}",
-                Source = "folder",
+                Id = $"{Src.Folder}|{scope}|{name}",
+                Source = Src.Folder,
                 SourceLabel = label,
                 Name = Path.GetFileNameWithoutExtension(file),
                 Command = file,
@@ -266,8 +266,8 @@ public sealed class Scanner(Db db)
                 bool enabled = (bool)task.Enabled;
                 items.Add(new StartupItem
                 {
-                    Id = "task|" + path,
-                    Source = "task",
+                    Id = $"{Src.Task}|{path}",
+                    Source = Src.Task,
                     SourceLabel = "Scheduled task",
                     Name = taskName,
                     Location = path,
@@ -312,7 +312,7 @@ public sealed class Scanner(Db db)
     static StartupItem? ReadService(string name, RegistryKey key, HashSet<string>? known)
     {
         if (key.GetValue("Start") is not int start || key.GetValue("Type") is not int type) return null;
-        var id = "service|" + name;
+        var id = $"{Src.Service}|{name}";
         if (known != null && start != 2 && (start != 4 || !known.Contains(id))) return null;
         var driver = (type & 15) != 0;
         // neither a driver nor a service process, or a per-user service template
@@ -352,7 +352,7 @@ public sealed class Scanner(Db db)
         return new StartupItem
         {
             Id = id,
-            Source = "service",
+            Source = Src.Service,
             SourceLabel = driver ? "Driver service" : "Windows service",
             Name = display == "" ? name : display,
             Command = command,
@@ -410,8 +410,8 @@ public sealed class Scanner(Db db)
                 }
                 items.Add(new StartupItem
                 {
-                    Id = $"{"store"}|{family}|{user}",
-                    Source = "store",
+                    Id = $"{Src.Store}|{family}|{user}",
+                    Source = Src.Store,
                     SourceLabel = "Store app",
                     Name = displayed,
                     Command = family + " (" + user + ")",

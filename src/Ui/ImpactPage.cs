@@ -48,7 +48,7 @@ public sealed class ImpactPage : PageBase
                 "the item ran. High is more than 1 s of processor time or 3 MB of I/O; Low is " +
                 "under 300 ms and 300 KB; the same boundaries Task Manager uses. An item with " +
                 "no figure has not been seen running at a measured start-up yet.", 12.5, Kit.Dim, wrap: true)),
-            Kit.Titled($"Measured cost per item  ·  average of up to {5} recent start-ups", _items),
+            Kit.Titled($"Measured cost per item  ·  average of up to {Db.RecentStartups} recent start-ups", _items),
             Kit.Titled("Start-ups measured", _startups),
             Kit.Titled("What Windows itself recorded  ·  Diagnostics-Performance event log", Kit.Stack(14,
                 _windowsNote, _boots, _slow)));

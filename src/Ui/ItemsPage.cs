@@ -164,7 +164,7 @@ public sealed class ItemsPage : PageBase
         var impactIndex = _impact.SelectedIndex;
 
         return Catalog.Items
-            .Where(it => showWindows || !it.ReadOnly || it.Source == "store")
+            .Where(it => showWindows || !it.ReadOnly || it.Source == Src.Store)
             .Where(it => sourceIndex <= 0 || Src.Group(it.Source) == Sources[sourceIndex])
             .Where(it => stateIndex switch
             {
@@ -195,7 +195,7 @@ public sealed class ItemsPage : PageBase
         _locked.Visibility = Licensing.Full ? Visibility.Collapsed : Visibility.Visible;
 
         // Everything a person can open and change; the protected ones sit underneath.
-        var all = Catalog.Items.Where(i => !i.ReadOnly || i.Source == "store").ToList();
+        var all = Catalog.Items.Where(i => !i.ReadOnly || i.Source == Src.Store).ToList();
         _enabled.Set(all.Count(i => i.State == ItemState.Enabled && !i.Broken).ToString(),
                      Catalog.ScannedAt == 0 ? "reading…" : $"of {all.Count} that you can change");
         _disabled.Set(all.Count(i => i.State == ItemState.Disabled).ToString());
@@ -362,7 +362,7 @@ public sealed class ItemsPage : PageBase
             body.Children.Add(t);
         }
         if (it.Broken) Note("The file this entry points at no longer exists, so it does nothing at start-up. It is safe to remove; the entry is kept in the Changes page and can be put back.", Kit.Bad);
-        if (it.ReadOnly) Note(it.Source == "store" ? "This is set by your organisation's policy, so it cannot be changed here." :
+        if (it.ReadOnly) Note(it.Source == Src.Store ? "This is set by your organisation's policy, so it cannot be changed here." :
                               it.Driver ? "This is a driver or driver-related service. Switching it off can stop hardware from working or Windows from starting, so Kickoff shows it and does not change it." :
                                           "This is part of Windows. Switching it off can break Windows features, so Kickoff shows it and does not change it.", Kit.Watch);
         else if (it.Security) Note("This looks like security software. Disabling it is not recommended: it would leave this PC without that protection at start-up.", Kit.Watch);
@@ -381,10 +381,10 @@ public sealed class ItemsPage : PageBase
 
     private static string StateText(StartupItem it) => it.State switch
     {
-        ItemState.Disabled when it.Source == "service" => "Disabled: it does not start with Windows.",
+        ItemState.Disabled when it.Source == Src.Service => "Disabled: it does not start with Windows.",
         ItemState.Disabled => "Disabled" + (it.DisabledAt > 0 ? " since " + Fmt.When(it.DisabledAt) : "") +
                               (it.Approved != "" ? ", the same way Task Manager does it." : "."),
-        ItemState.Delayed when it.Source == "service" => "Automatic (delayed start): Windows starts it shortly after the other services.",
+        ItemState.Delayed when it.Source == Src.Service => "Automatic (delayed start): Windows starts it shortly after the other services.",
         ItemState.Delayed => $"Delayed: the original entry is switched off and Kickoff starts it {it.DelaySeconds} seconds after you sign in.",
         _ => it.Broken ? "Enabled, but broken." : "Enabled: it starts with Windows.",
     };
@@ -411,7 +411,7 @@ public sealed class ItemsPage : PageBase
 
         if (!Licensing.Full)
         {
-            if (it.State == ItemState.Delayed && it.Source != "service")
+            if (it.State == ItemState.Delayed && it.Source != Src.Service)
             {
                 var show = new Button { Content = "Start normally again" };
                 show.Click += (_, _) => Do(_note, () => Actions.Enable(App.Data, it));
@@ -442,7 +442,7 @@ public sealed class ItemsPage : PageBase
             on.Click += (_, _) => Do(_note, () => Actions.Enable(App.Data, it));
             Row(on);
             // A delayed entry can also be switched off outright.
-            if (it.State == ItemState.Delayed && it.Source != "service")
+            if (it.State == ItemState.Delayed && it.Source != Src.Service)
             {
                 var both = Kit.Ghost("Disable");
                 both.Click += (_, _) => Do(_note, () => Actions.Disable(App.Data, it));
@@ -451,9 +451,9 @@ public sealed class ItemsPage : PageBase
         }
 
         // Delayed starts: Windows' own timing for services, a short delay for the entries that start at sign-in.
-        if (it.CanDelay || (it.State == ItemState.Delayed && it.Source != "service"))
+        if (it.CanDelay || (it.State == ItemState.Delayed && it.Source != Src.Service))
         {
-            if (it.Source == "service")
+            if (it.Source == Src.Service)
             {
                 var delay = Kit.Ghost("Delay (Windows delayed start)");
                 delay.Click += (_, _) => { if (NeedLicence()) Do(_note, () => Actions.Delay(App.Data, it, 0)); };
@@ -481,7 +481,7 @@ public sealed class ItemsPage : PageBase
         }
 
         // Tidying up what is no longer there, and getting around.
-        if (it.Broken && it.Source != "service" && it.Source != "store")
+        if (it.Broken && it.Source != Src.Service && it.Source != Src.Store)
         {
             var remove = Kit.Ghost("Remove entry…");
             remove.Click += (_, _) =>
@@ -497,13 +497,13 @@ public sealed class ItemsPage : PageBase
             var reveal = Kit.Ghost("Open file location");
             reveal.Click += (_, _) =>
             {
-                try { System.Diagnostics.Process.Start("explorer.exe", it.Source == "store" ? $"\"{it.Target}\"" : $"/select,\"{it.Target}\"")?.Dispose(); }
+                try { System.Diagnostics.Process.Start("explorer.exe", it.Source == Src.Store ? $"\"{it.Target}\"" : $"/select,\"{it.Target}\"")?.Dispose(); }
                 catch (Exception e) { Log.Write("Open location: " + e.Message); }
             };
             Row(reveal);
         }
 
-        if (it.NeedsAdmin) Row(Kit.T(it.Source == "task" ? "Windows may ask for an administrator." : "Windows will ask for an administrator.", 12, Kit.Faint, false, false));
+        if (it.NeedsAdmin) Row(Kit.T(it.Source == Src.Task ? "Windows may ask for an administrator." : "Windows will ask for an administrator.", 12, Kit.Faint, false, false));
 
         return row;
     }

@@ -103,7 +103,7 @@ public sealed class SettingsPage : PageBase
         using var key = Registry.CurrentUser.OpenSubKey(RunKey);
         if (key?.GetValue("Kickoff") == null) return false;
         using var approved = Registry.CurrentUser.OpenSubKey(
-            @"Software\Microsoft\Windows\CurrentVersion\Explorer\StartupApproved\Run");
+            Scanner.ApprovedRoot + @"\Run");
         return approved?.GetValue("Kickoff") is not byte[] d || d.Length == 0 || (d[0] & 1) == 0;
     }
 
@@ -116,7 +116,7 @@ public sealed class SettingsPage : PageBase
             {
                 key.SetValue("Kickoff", $"\"{Environment.ProcessPath}\" --tray");
                 using var approved = Registry.CurrentUser.OpenSubKey(
-                    @"Software\Microsoft\Windows\CurrentVersion\Explorer\StartupApproved\Run", true);
+                    Scanner.ApprovedRoot + @"\Run", true);
                 approved?.DeleteValue("Kickoff", false);
             }
             else key.DeleteValue("Kickoff", false);
