@@ -105,7 +105,7 @@ namespace Kickoff.Core
                     ? new FileReader(db).Icon(item.Target) : null;
 
             // A believable sample of measured start-ups.
-            (string pkg, int cpu, double read, double write, double first)[] usage =
+            (string name, int cpu, double read, double write, double first)[] usage =
             {
                 ("Photo Studio Cloud", 4280, 86, 21, 9),
                 ("Game Launcher", 2950, 64, 12, 92),
@@ -123,7 +123,7 @@ namespace Kickoff.Core
                 var wobble = 1 + (c - 1) * .07;
                 var usages = new Dictionary<string, (long cpu, long read, long write, int count, long firstMs)>();
                 foreach (var u in usage)
-                    usages[items.First(i => i.Name == u.pkg).Id] = ((long)(u.cpu * wobble),
+                    usages[items.First(i => i.Name == u.name).Id] = ((long)(u.cpu * wobble),
                         (long)(u.read * 1048576d * wobble), (long)(u.write * 1048576d * wobble), 1,
                         (long)(u.first * 1000));
                 db.SaveStartup(Fmt.Now - 86400L * (2 - c) - 32400, 4 + c, 300, usages);

@@ -161,17 +161,17 @@ public static class Ops
 
     public static string Describe(Op op) => op.Kind switch
     {
-        "reg"  => $@"{op.Hive}\{op.Key} → {op.Name}: was {fq(op.Before)}, set to {fq(op.After)}",
+        "reg"  => $@"{op.Hive}\{op.Key} → {op.Name}: was {ValueText(op.Before)}, set to {ValueText(op.After)}",
         "task" => $"Task {op.Path}: was {(op.BeforeOn ? "enabled" : "disabled")}, set to {(op.AfterOn ? "enabled" : "disabled")}",
         "taskdel" => $"Task {op.Path}: removed; its full definition is kept here ({op.Saved.Length:N0} characters)",
-        "svc"  => $"Service {op.Path}: was {fr(op.BeforeStart, op.BeforeDelayed)}, set to {fr(op.AfterStart, op.AfterDelayed)}",
+        "svc"  => $"Service {op.Path}: was {StartText(op.BeforeStart, op.BeforeDelayed)}, set to {StartText(op.AfterStart, op.AfterDelayed)}",
         "file" => $"File {op.Path}: removed; a copy is kept here ({op.Saved.Length * 3 / 4:N0} bytes)",
         "delay" => op.AfterDelay is { } d ? $"Kickoff starts it {d.Seconds} s after sign-in" : "Kickoff no longer starts it after a delay",
         _        => op.Kind
     };
 
-    internal static string fq(RegVal v) =>
+    internal static string ValueText(RegVal v) =>
         v is null ? "(no value)" : v.Kind == "Binary" ? string.Join(' ', Enumerable.Range(0, v.Data.Length / 2).Select(i => v.Data.Substring(i * 2, 2))) : $"\"{v.Data}\"";
 
-    internal static string fr(int s, bool delayed) => s switch { 2 => delayed ? "Automatic (delayed start)" : "Automatic", 3 => "Manual", 4 => "Disabled", _ => s.ToString() };
+    internal static string StartText(int start, bool delayed) => start switch { 2 => delayed ? "Automatic (delayed start)" : "Automatic", 3 => "Manual", 4 => "Disabled", _ => start.ToString() };
 }

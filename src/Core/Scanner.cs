@@ -205,12 +205,12 @@ public sealed class Scanner(Db db)
                 Target = file,
             };
             if (Path.GetExtension(file).Equals(".lnk", StringComparison.OrdinalIgnoreCase)
-                && Native.ReadShortcut(file) is (var tp, var args, _) && tp != "")
+                && Native.ReadShortcut(file) is (var target, var args, _) && target != "")
             {
                 // A shortcut lists the program it points at, quoted, followed by its arguments.
-                var tpe = Environment.ExpandEnvironmentVariables(tp);
-                item.Command = args == "" ? "\"" + tpe + "\"" : "\"" + tpe + "\" " + args;
-                item.Target = CommandLine.Target(item.Command) ?? tpe;
+                var expanded = Environment.ExpandEnvironmentVariables(target);
+                item.Command = args == "" ? "\"" + expanded + "\"" : "\"" + expanded + "\" " + args;
+                item.Target = CommandLine.Target(item.Command) ?? expanded;
             }
             var (approvedOff, at) = ApprovedState(hive, "StartupFolder", name);
             if (approvedOff) { item.State = ItemState.Disabled; item.DisabledAt = at; }
@@ -378,14 +378,14 @@ public sealed class Scanner(Db db)
     // package supplies the folder and the display name. Families with no installed package are left out.
     void StoreApps(List<StartupItem> items)
     {
-        using var sad = Registry.CurrentUser.OpenSubKey(AppData);
+        using var families = Registry.CurrentUser.OpenSubKey(AppData);
         // A missing key is not a failure: the section is simply empty.
-        if (sad == null) return;
+        if (families == null) return;
         using var packages = Registry.ClassesRoot.OpenSubKey(Packages);
         var installed = packages?.GetSubKeyNames() ?? [];
-        foreach (var family in sad.GetSubKeyNames())
+        foreach (var family in families.GetSubKeyNames())
         {
-            using var users = sad.OpenSubKey(family);
+            using var users = families.OpenSubKey(family);
             if (users == null) continue;
             foreach (var user in users.GetSubKeyNames())
             {

@@ -168,7 +168,7 @@ public sealed class DelaysPage : PageBase
                 }
             };
             var row = new DockPanel { Margin = new Thickness(0, n == 0 ? 0 : 8, 0, 0) };
-            var buttons = Kit.Line_(6, up, down, back);
+            var buttons = Kit.Strip(6, up, down, back);
             DockPanel.SetDock(buttons, Dock.Right);
             row.Children.Add(buttons);
             var number = Kit.T($"{n + 1}.", 13, Kit.Dim);

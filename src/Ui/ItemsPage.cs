@@ -64,7 +64,7 @@ public sealed class ItemsPage : PageBase
 
         // Top line: the actions docked to the right, the search box on the left.
         var top = new DockPanel();
-        var actions = Kit.Line_(8, refresh, csv);
+        var actions = Kit.Strip(8, refresh, csv);
         DockPanel.SetDock(actions, Dock.Right);
         top.Children.Add(actions);
         box.HorizontalAlignment = HorizontalAlignment.Left;
@@ -112,7 +112,7 @@ public sealed class ItemsPage : PageBase
         if (_slow == null)      // why an impact is higher: Windows' own records of what was slow (free users see it too)
         {
             _slow = new List<Degradation>();
-            Task.Run(() => BootEvents.Read(400).Item2).ContinueWith(t => Dispatcher.BeginInvoke(new Action(() => { _slow = t.Result; })), TaskContinuationOptions.OnlyOnRanToCompletion);
+            Task.Run(() => BootEvents.Read(400).degradations).ContinueWith(t => Dispatcher.BeginInvoke(new Action(() => { _slow = t.Result; })), TaskContinuationOptions.OnlyOnRanToCompletion);
         }
     }
 
@@ -317,7 +317,7 @@ public sealed class ItemsPage : PageBase
             return Centered(Kit.T("Needs a licence", 12, Kit.Faint, false, false));
         if (Catalog.Impact.TryGetValue(it.Id, out var r))
         {
-            var wrap = Kit.Line_(8, Kit.Chip(r.Level, Kit.ImpactColor(r.Level)),
+            var wrap = Kit.Strip(8, Kit.Chip(r.Level, Kit.ImpactColor(r.Level)),
                                     Kit.T(r.Numbers, 12, Kit.Dim, false, false));
             return Centered(wrap);
         }

@@ -154,7 +154,7 @@ public static class Kit
     public static Grid Row(params UIElement[] kids) => Row(14, null, kids);
 
     /// <summary>A horizontal strip of controls, each centred vertically with a gap after it.</summary>
-    public static StackPanel Line_(double gap, params UIElement[] kids)
+    public static StackPanel Strip(double gap, params UIElement[] kids)
     {
         var s = new StackPanel { Orientation = Orientation.Horizontal };
         foreach (var k in kids)

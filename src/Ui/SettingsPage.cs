@@ -42,7 +42,7 @@ public sealed class SettingsPage : PageBase
             Titled("New start-up entries", Stack(10, _alerts,
                 T("Kickoff checks when you sign in and once an hour, and keeps a history either way. The notification offers Allow and Disable.", 12, Faint, wrap: true), scan)),
             Titled("Delays and measuring", Stack(10,
-                Line_(8, T("Offer a delay of"), _delay, T("seconds when an item is first delayed")),
+                Strip(8, T("Offer a delay of"), _delay, T("seconds when an item is first delayed")),
                 T("Measure each start-up for this long after sign-in:"), _minutes)),
             _saved,
             Titled("About this installation", _about));
