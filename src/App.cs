@@ -229,11 +229,11 @@ public partial class App : Application
         {
             Directory.CreateDirectory(folder);
             _window!.Show();
-            await System.Threading.Tasks.Task.Run(() =>
+            await Task.Run(() =>
             {
                 if (StoreShots) Demo.Load(Data); else Catalog.Refresh(Data);
             });
-            await System.Threading.Tasks.Task.Delay(1500);
+            await Task.Delay(1500);
             _window.OnStatus($"Watching start-up. Last checked {Fmt.Local(Catalog.ScannedAt):HH:mm}", false);
 
             foreach (var key in _window.PageKeys.ToList())
@@ -242,7 +242,7 @@ public partial class App : Application
                 _window.Go(key);
                 if (key == "Startup" && open is not null && Catalog.Find(open) is { } it)
                     _window.Reveal(it.Id);
-                await System.Threading.Tasks.Task.Delay(key == "Impact" ? 3000 : 700);
+                await Task.Delay(key == "Impact" ? 3000 : 700);
                 Capture(Path.Combine(folder, key + ".png"));
             }
         }
@@ -257,10 +257,10 @@ public partial class App : Application
         var dpi = VisualTreeHelper.GetDpi(root);
         var bmp = new RenderTargetBitmap((int)(root.ActualWidth * dpi.DpiScaleX),
             (int)(root.ActualHeight * dpi.DpiScaleY), dpi.PixelsPerInchX, dpi.PixelsPerInchY,
-            System.Windows.Media.PixelFormats.Pbgra32);
+            PixelFormats.Pbgra32);
         bmp.Render(root);
-        var enc = new System.Windows.Media.Imaging.PngBitmapEncoder();
-        enc.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(bmp));
+        var enc = new PngBitmapEncoder();
+        enc.Frames.Add(BitmapFrame.Create(bmp));
         using var fs = File.Create(file); enc.Save(fs);
     }
 }

@@ -68,8 +68,7 @@ public static class Ops
             case "reg":
                 if (!reverse)
                     op.Before = ReadReg(op.Hive, op.Key, op.Name);
-                var v = reverse ? op.Before : op.After;
-                WriteReg(op.Hive, op.Key, op.Name, v);
+                WriteReg(op.Hive, op.Key, op.Name, reverse ? op.Before : op.After);
                 break;
 
             case "task":

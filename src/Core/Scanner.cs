@@ -221,7 +221,7 @@ public sealed class Scanner(Db db)
     // Scheduled tasks are read through the task scheduler's COM interface, starting at the root folder.
     void Tasks(List<StartupItem> items)
     {
-        dynamic sched = Kickoff.Core.TaskScheduler.Connect();
+        dynamic sched = TaskScheduler.Connect();
         object root = sched.GetFolder("\\");
         using var identity = WindowsIdentity.GetCurrent();
         TaskFolder(root, items, Environment.UserName, identity.User?.Value);

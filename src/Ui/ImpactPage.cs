@@ -108,7 +108,7 @@ public sealed class ImpactPage : PageBase
             _slow.SetRows(degradations.Take(25).Select(d => new[]
                 { Core.Fmt.When(d.Ts), d.Kind, d.Name, Core.Fmt.Cpu(d.TotalMs), Core.Fmt.Cpu(d.DegradedMs) }).ToList(),
                 empty: "Windows has not flagged anything for slowing start-up.");
-        }), System.Threading.Tasks.TaskContinuationOptions.OnlyOnRanToCompletion);
+        }), TaskContinuationOptions.OnlyOnRanToCompletion);
     }
 }
 

@@ -247,7 +247,7 @@ public sealed class ItemsPage : PageBase
         void Place(UIElement e, int col) { Grid.SetColumn(e, col); grid.Children.Add(e); }
 
         if (it.Icon != null)
-            Place(new Image { Source = it.Icon, Width = 22, Height = 22, HorizontalAlignment = System.Windows.HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Center }, 0);
+            Place(new Image { Source = it.Icon, Width = 22, Height = 22, HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Center }, 0);
         else
             Place(new TextBlock
             {
@@ -256,7 +256,7 @@ public sealed class ItemsPage : PageBase
                 Foreground = it.Broken ? Kit.Bad : Kit.Faint, VerticalAlignment = VerticalAlignment.Center,
             }, 0);
 
-        var title = new DockPanel { LastChildFill = true, HorizontalAlignment = System.Windows.HorizontalAlignment.Left };
+        var title = new DockPanel { LastChildFill = true, HorizontalAlignment = HorizontalAlignment.Left };
         void Chip(string text, SolidColorBrush color)
         {
             var chip = Kit.Chip(text, color);
@@ -404,9 +404,9 @@ public sealed class ItemsPage : PageBase
         return "Not measured yet. It is switched off, so there is nothing to measure.";
     }
 
-    private System.Windows.Controls.WrapPanel Buttons(StartupItem it)
+    private WrapPanel Buttons(StartupItem it)
     {
-        var row = new System.Windows.Controls.WrapPanel { Margin = new Thickness(0, 14, 0, 0) };
+        var row = new WrapPanel { Margin = new Thickness(0, 14, 0, 0) };
         void Row(FrameworkElement e) { e.Margin = new Thickness(0, 0, 8, 6); e.VerticalAlignment = VerticalAlignment.Center; row.Children.Add(e); }
 
         if (!Licensing.Full)

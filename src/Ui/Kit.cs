@@ -406,7 +406,7 @@ public abstract class PageBase : UserControl
             }
             catch (Exception e)
             {
-                Kickoff.Core.Log.Write("Action: " + e);
+                Log.Write("Action: " + e);
                 // The raw text goes in the log; a normal user gets one plain line, not a stack.
                 return ActionResult.Fail("Something went wrong: " + e.Message, false);
             }
